@@ -238,11 +238,11 @@ namespace VolumetricSmoke
             float dt = TimeWarp.deltaTime;
             // In map view trails still tick and age but aren't rendered.
             bool draw = !MapView.MapIsEnabled;
-            drewThisFrame = false;
 
             // AutoQuality runs before UpdateLighting because the lighting step writes
             // quality-scaled step counts into the material.
             AutoQuality();
+            drewThisFrame = false;
             UpdateLighting(active);
 
             depthTimer -= Time.unscaledDeltaTime;
