@@ -29,8 +29,10 @@ sun.transform.position = new Vector3(0f, 1.4e10f, 0f);
 GameObject planetGo = new GameObject("Planet") { layer = 15 };
 CelestialBody planet = planetGo.AddComponent<CelestialBody>();
 planet.transform.position = new Vector3(0f, -600000f, 0f);
+planet.Radius = 600000.0;
 planet.atmosphere = true;
 planet.atmosphereDepth = 70000.0;
+planet.atmospherePressureSeaLevel = 101.325;
 planet.flightGlobalsIndex = 1;
 planetGo.AddComponent<SphereCollider>().radius = 600000f;
 FlightGlobals.Bodies.AddRange(new[] { sun, planet });
@@ -80,6 +82,7 @@ ShipConstruct ship = new ShipConstruct { shipFacility = EditorFacility.VAB };
 ship.parts.AddRange(vessel.parts);
 GameEvents.OnVesselRollout.Fire(ship);
 StartAddons(KSPAddon.Startup.Flight);
+Console.WriteLine("settings.cfg gives the engine the profile " + VSSettings.Match(engine, null).name);
 
 // 3 s on the pad with the engine idle, then full thrust and a climb at 15 m/s² for 10 s.
 const float dt = 0.02f;

@@ -26,10 +26,10 @@ public struct Vector3d
 /// </summary>
 public class CelestialBody : MonoBehaviour
 {
-    public double Radius = 600000.0;
+    public double Radius;
     public bool atmosphere;
     public double atmosphereDepth;
-    public double atmospherePressureSeaLevel = 101.325;   // kPa
+    public double atmospherePressureSeaLevel;   // kPa
     public int flightGlobalsIndex;
 
     public Vector3d position => transform.position;
@@ -67,7 +67,7 @@ public class CelestialBody : MonoBehaviour
 
 public class Vessel : MonoBehaviour
 {
-    public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32, ESCAPING = 64, DOCKED = 128 }
+    public enum Situations { LANDED = 1, PRELAUNCH = 4, FLYING = 8 }
 
     public CelestialBody mainBody;
     public Situations situation = Situations.PRELAUNCH;

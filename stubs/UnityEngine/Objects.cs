@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -125,7 +125,6 @@ namespace UnityEngine
         public static void PlayFrame(float dt)
         {
             Time.deltaTime = Time.unscaledDeltaTime = dt;
-            Time.time += dt;
             Time.frameCount++;
             Graphics.calls.Clear();
             MonoBehaviour.all.RemoveAll(b => b == null);

@@ -48,10 +48,9 @@ namespace UnityEngine
         public readonly List<Color32> colors = new List<Color32>();
         public readonly List<int> triangles = new List<int>();
         public Bounds bounds;
-        public bool dynamic;
         public int vertexCount => vertices.Count;
 
-        public void MarkDynamic() { dynamic = true; }
+        public void MarkDynamic() { }
         public void Clear() { vertices.Clear(); uvs.Clear(); colors.Clear(); triangles.Clear(); }
         public void SetVertices(List<Vector3> v) { vertices.Clear(); vertices.AddRange(v); }
         public void SetUVs(int channel, List<Vector2> uv) { uvs[channel] = uv.Select(u => new Vector4(u.x, u.y, 0f, 0f)).ToList(); }
@@ -79,30 +78,26 @@ namespace UnityEngine
         public Texture GetTexture(string name) => props.TryGetValue(name, out object v) ? (Texture)v : null;
         public Vector4 GetVector(string name) => (Vector4)props[name];
         public Color GetColor(string name) => (Color)props[name];
-        public float GetFloat(string name) => (float)props[name];
     }
 
     public class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> props = new Dictionary<string, object>();
 
-        public bool isEmpty => props.Count == 0;
         public void Clear() { props.Clear(); }
         public void SetColor(string name, Color value) { props[name] = value; }
         public void SetVector(string name, Vector4 value) { props[name] = value; }
         public void SetFloat(string name, float value) { props[name] = value; }
         public void SetMatrix(string name, Matrix4x4 value) { props[name] = value; }
         public void SetVectorArray(string name, List<Vector4> values) { props[name] = values.ToArray(); }
-        public bool HasProperty(string name) => props.ContainsKey(name);
         public Color GetColor(string name) => (Color)props[name];
         public Vector4 GetVector(string name) => (Vector4)props[name];
-        public float GetFloat(string name) => (float)props[name];
         public Vector4[] GetVectorArray(string name) => (Vector4[])props[name];
     }
 
     public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
 
     public class Texture : Object
     {
@@ -156,7 +151,7 @@ namespace UnityEngine
     }
 
     [System.Flags]
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2 }
+    public enum DepthTextureMode { None = 0, Depth = 1 }
 
     public class Camera : Behaviour
     {

@@ -42,7 +42,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime, unscaledDeltaTime, time;
+        public static float deltaTime, unscaledDeltaTime;
         public static int frameCount;
     }
 
@@ -51,7 +51,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance;
-        public Vector3 point;
     }
 
     public class Collider : Component
@@ -90,7 +89,6 @@ namespace UnityEngine
                 double t = cc / (-b + Math.Sqrt(disc));
                 if (t > maxDistance || (any && t >= hit.distance)) continue;
                 hit.distance = (float)t;
-                hit.point = origin + d * (float)t;
                 any = true;
             }
             return any;

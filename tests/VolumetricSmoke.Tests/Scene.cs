@@ -50,8 +50,10 @@ namespace VolumetricSmoke.Tests
             GameObject ground = new GameObject("Planet") { layer = 15 };
             Planet = ground.AddComponent<CelestialBody>();
             Planet.transform.position = new Vector3(0f, -600000f, 0f);
+            Planet.Radius = 600000.0;
             Planet.atmosphere = true;
             Planet.atmosphereDepth = 70000.0;
+            Planet.atmospherePressureSeaLevel = 101.325;
             Planet.flightGlobalsIndex = 1;
             ground.AddComponent<SphereCollider>().radius = 600000f;
             FlightGlobals.Bodies.AddRange(new[] { Sun, Planet });
