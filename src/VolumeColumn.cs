@@ -73,11 +73,11 @@ namespace VolumetricSmoke
             if (quads == 0) return;
 
             if (poolFrame != Time.frameCount) { poolFrame = Time.frameCount; poolUsed = 0; }
-            if (poolUsed == pool.Count || pool[poolUsed] == null)
+            if (poolUsed == pool.Count)
             {
                 Mesh fresh = new Mesh();
                 fresh.MarkDynamic();
-                if (poolUsed == pool.Count) pool.Add(fresh); else pool[poolUsed] = fresh;
+                pool.Add(fresh);
             }
             Mesh mesh = pool[poolUsed++];
             mesh.Clear();
