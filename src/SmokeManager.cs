@@ -185,6 +185,7 @@ namespace VolumetricSmoke
         {
             GameEvents.onVesselWasModified.Remove(OnVesselModified);
             ClearAll();
+            // The noise texture is not destroyed: NoiseGen caches it for every later scene.
             if (mat != null) Destroy(mat);
         }
 
