@@ -121,19 +121,19 @@ namespace VolumetricSmoke
 			float fu = u * period, fv = v * period, fw = w * period;
 			int iu = (int)Math.Floor(fu), iv = (int)Math.Floor(fv), iw = (int)Math.Floor(fw);
 			float dmin = 9f;
-			for (int dz = -1; dz <= 1; dz++)
-				for (int dy = -1; dy <= 1; dy++)
-					for (int dxx = -1; dxx <= 1; dxx++)
+			for (int oz = -1; oz <= 1; oz++)
+				for (int oy = -1; oy <= 1; oy++)
+					for (int ox = -1; ox <= 1; ox++)
 					{
-						int x = iu + dxx, y = iv + dy, z = iw + dz;
+						int x = iu + ox, y = iv + oy, z = iw + oz;
 						int cx = Wrap(x, period), cy = Wrap(y, period), cz = Wrap(z, period);
 						// The hash uses the wrapped cell but the position uses the unwrapped one,
 						// keeping distances continuous across the tile seam.
 						float px = x + (H(cx, cy, cz, salt) & 0xffffu) / 65536f;
 						float py = y + (H(cx, cy, cz, salt + 101u) & 0xffffu) / 65536f;
 						float pz = z + (H(cx, cy, cz, salt + 211u) & 0xffffu) / 65536f;
-						float dx = px - fu, ddy = py - fv, ddz = pz - fw;
-						float d = dx * dx + ddy * ddy + ddz * ddz;
+						float dx = px - fu, dy = py - fv, dz = pz - fw;
+						float d = dx * dx + dy * dy + dz * dz;
 						if (d < dmin) dmin = d;
 					}
 			return (float)Math.Sqrt(dmin);
@@ -145,8 +145,7 @@ namespace VolumetricSmoke
 			float f2 = Worley(u, v, w, 6, 41u);
 			// Inverts and clamps each F1 so values peak at feature points: F1 = 0 gives 1, and F1
 			// at or above about 0.91 gives 0.
-			float fbm = 0.65f * (1f - Sat(f1 * 1.1f)) + 0.35f * (1f - Sat(f2 * 1.1f));
-			return fbm; // 65% celda grande (3) + 35% chica (6)
+			return 0.65f * (1f - Sat(f1 * 1.1f)) + 0.35f * (1f - Sat(f2 * 1.1f)); // 65% celda grande (3) + 35% chica (6)
 		}
 
 		/// <summary>
@@ -175,9 +174,9 @@ namespace VolumetricSmoke
 			for (int y = 0; y < size; y++)
 				for (int x = 0; x < size; x++)
 				{
-					float u = (float)x / (float)size;
-					float v = (float)y / (float)size;
-					float w = (float)z / (float)size;
+					float u = (float)x / size;
+					float v = (float)y / size;
+					float w = (float)z / size;
 					int i = x + y * size + z * size * size;
 					r[i] = PerlinFbm(u, v, w, 1u);
 					g[i] = PerlinFbm(u, v, w, 101u);
