@@ -412,11 +412,11 @@ namespace VolumetricSmoke
 
             // The body index fills the top 8 bits of the key, so the same cluster around another
             // body maps to another trail.
-            ulong vesselBits = (ulong)(uint)body.flightGlobalsIndex << 56;
+            ulong bodyBits = (ulong)(uint)body.flightGlobalsIndex << 56;
             for (int ci = 0; ci < clusters.Count; ci++)
             {
                 Cluster cl = clusters[ci];
-                ulong ckey = cl.key | vesselBits;
+                ulong ckey = cl.key | bodyBits;
                 SmokeTrail tr;
                 // A trail is reused only if body and profile still match; otherwise it is disposed
                 // and replaced under the same key.
@@ -549,9 +549,8 @@ namespace VolumetricSmoke
                         float maxPerp = 0f;
                         for (int k = 0; k < 8; k++)
                         {
-                            // c is a corner's offset from the box centre, because the centre is
-                            // added and then subtracted again.
-                            Vector3 c = b.center + new Vector3(((k & 1) == 0 ? -1 : 1) * b.extents.x, ((k & 2) == 0 ? -1 : 1) * b.extents.y, ((k & 4) == 0 ? -1 : 1) * b.extents.z) - b.center;
+                            // c is a corner's offset from the box centre.
+                            Vector3 c = new Vector3(((k & 1) == 0 ? -1 : 1) * b.extents.x, ((k & 2) == 0 ? -1 : 1) * b.extents.y, ((k & 4) == 0 ? -1 : 1) * b.extents.z);
                             // Strips the part along the thrust axis, leaving the corner's sideways
                             // distance from it.
                             Vector3 perp = c - dir * Vector3.Dot(c, dir);
