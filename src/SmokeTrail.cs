@@ -310,20 +310,20 @@ namespace VolumetricSmoke {
         /// Per-trail arrays that only grow, with 64 spare slots, so the precompute loop never
         /// writes past them.
         /// </summary>
-        Vector3 [ ] scratchW = new Vector3 [ 0 ], scratchD = new Vector3 [ 0 ];
-        float [ ] scratchR = new float [ 0 ], scratchDn = new float [ 0 ], scratchA = new float [ 0 ];
+        Vector3[] scratchW = new Vector3[0], scratchD = new Vector3[0];
+        float[] scratchR = new float[0], scratchDn = new float[0], scratchA = new float[0];
         Vector3 flamePos; float flameR, flameInt;
         float lastR0 = 1f, unit = 1f, startR;
         bool headFed;
         Vector3 headPos; float headDens, headR0, headLife;
         float coneK = 1f;   // 0 = plume, 1 = free (Lagrangian) puffs
 
-        Vector3 Place(ref Node n, NoiseFrame nf, Vector3 wind, float H1, out Vector3 D) {
+        Vector3 Place(ref Node n, NoiseFrame nf, Vector3 wind, float hLift, out Vector3 D) {
             float age = n.age;
             // Wind grows with the height at which the puff was emitted: at hLift 10500 m, a puff
             // from 5250 m gets a factor of 0.85, rising from 0.2 at the surface to 1.5 at hLift
             // and above.
-            float wUp = Mathf.Clamp01(n.alt0 / H1);
+            float wUp = Mathf.Clamp01(n.alt0 / hLift);
             float wFac = 0.2f + 1.3f * wUp * wUp * (3f - 2f * wUp);
             D = wind * (wFac * age);
             // Meander grows with the square root of age and is sampled on arc length, so
@@ -389,9 +389,8 @@ namespace VolumetricSmoke {
             // on the trajectory instead of stacking. Only cells still in the plume are touched.
             if (useCone) {
                 exp.Clear();
-                Vector3 prev = Vector3.zero;
                 Node pn = nodes[0];
-                prev = Place(ref pn, nf, wind, hLift, out _);
+                Vector3 prev = Place(ref pn, nf, wind, hLift, out _);
                 exp.Add(pn);
                 for (int i = 1; i < N; i++) {
                     Node n = nodes[i];
