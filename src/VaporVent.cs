@@ -167,21 +167,21 @@ namespace VolumetricSmoke
         // ---------- deterministic noise for the per-stream and per-particle identities ----------
         // hash the integer lattice, interpolate along one axis; the phase keeps one stream's
         // wiggle decorrelated from its neighbors'
-        static float Hs(float x)
+        static float Hash1(float x)
         {
             // The fractional part of a scaled sine gives a value in [0,1) that jumps sharply
             // between nearby inputs.
             float s = Mathf.Sin(x) * 43758.5453f;
             return s - Mathf.Floor(s);
         }
-        static float VN(float x, float k)
+        static float VNoise(float x, float k)
         {
             // Hashes lattice points i and i+1 under key k, blends them by a smoothstep of the
             // fraction, and maps the result to [-1,1]; x = 2.5 gives f = 0.5, the midpoint of the
             // two hashes.
             float i = Mathf.Floor(x), f = x - i;
             f = f * f * (3f - 2f * f);
-            float a = Hs(i * 12.9898f + k * 78.233f), b = Hs((i + 1f) * 12.9898f + k * 78.233f);
+            float a = Hash1(i * 12.9898f + k * 78.233f), b = Hash1((i + 1f) * 12.9898f + k * 78.233f);
             return (a + (b - a) * f) * 2f - 1f;
         }
 
@@ -349,7 +349,7 @@ namespace VolumetricSmoke
                         float drive = Sstep(0.2f, 0.85f, 0.5f + 0.5f * drv);
                         float ampMod = Mathf.Lerp(1f, drive, pulse);
                         // spawn azimuth wanders with the stream's noise
-                        float braid = VN(tBirth * 1.3f, s.ph4);
+                        float braid = VNoise(tBirth * 1.3f, s.ph4);
                         float az2 = az + 0.18f * braid;
                         Vector3 out2 = e1 * Mathf.Cos(az2) + e2 * Mathf.Sin(az2);
                         // Example r0: a radius-1 bell with vaporSize 1 and ampMod 1 gives 0.12 ×
@@ -362,7 +362,7 @@ namespace VolumetricSmoke
                             r0 = Mathf.Clamp(0.12f * vinfo.radius, 0.08f, 0.4f) * VSSettings.vaporSize * Random.Range(0.9f, 1.12f) * (0.85f + 0.3f * ampMod),
                             dens = VSSettings.vaporDensity * closed * ampMod * Random.Range(0.9f, 1.1f),
                             jet = VSSettings.vaporJet * Random.Range(TauJet, 1.2f) * (0.7f + 0.5f * ampMod),
-                            te = tBirth, wa = VN(tBirth * 0.85f, s.ph1), wb = VN(tBirth * 0.85f, s.ph2), bil = VN(tBirth * 1.9f, s.ph3),
+                            te = tBirth, wa = VNoise(tBirth * 0.85f, s.ph1), wb = VNoise(tBirth * 0.85f, s.ph2), bil = VNoise(tBirth * 1.9f, s.ph3),
                             ground = groundD
                         };
                         // The first puff spawned sets the noise anchor.
@@ -481,7 +481,7 @@ namespace VolumetricSmoke
             if (cnt == 1)
             {
                 Nd nd = nodes[0];
-                Vector3 v = nd.pos - camPos; float d2 = v.sqrMagnitude;
+                float d2 = (nd.pos - camPos).sqrMagnitude;
                 if (d2 > cull) return;
                 DrawPuff dp = default(DrawPuff);
                 dp.cen = nd.pos; dp.ax = -nf.up; dp.hl = nd.r; dp.r = nd.r; dp.dens = nd.dens;
@@ -498,7 +498,7 @@ namespace VolumetricSmoke
                 Vector3 seg = B.pos - A.pos; float len = seg.magnitude;
                 if (len < 0.02f) continue;   // two nodes clamped onto one point
                 Vector3 cen = (A.pos + B.pos) * 0.5f;
-                Vector3 v = cen - camPos; float d2 = v.sqrMagnitude;
+                float d2 = (cen - camPos).sqrMagnitude;
                 if (d2 > cull) continue;
                 float rmax = 0.5f * (A.r + B.r);
                 DrawPuff dp = default(DrawPuff);
